@@ -213,7 +213,8 @@ namespace Privevex.Noah.ActivityLogSQLite
                     }
                     else
                     {
-                        objNextRec = (new ActivityLogNextRec(0, (int)HIPAALogSize()));
+                        cmd.CommandText = "SELECT COUNT(*) FROM [HipaaLog]";
+                        objNextRec = (new ActivityLogNextRec(0, (int)(long)cmd.ExecuteScalar()));
                         if (((ActivityLogNextRec)objNextRec).TotalRecords <= 0)
                         {
                             conn.Close();
@@ -617,7 +618,7 @@ namespace Privevex.Noah.ActivityLogSQLite
             {
                 _connectionString = "";
             }
-            return _connectionString;
+            return "Data Source=" + fileName + ";Version=3;Default IsolationLevel=ReadCommitted;";
         }
 
         private void DatabaseUpdaterCheck(string fileName)
@@ -1095,7 +1096,22 @@ namespace Privevex.Noah.ActivityLogSQLite
 
         private bool IsValidSqlDatabase(string databasefile)
         {
-            return true;
+            try
+            {
+                using (SQLiteConnection conn = new SQLiteConnection(BuildConnectionString(databasefile) + "FailIfMissing=True;"))
+                {
+                    conn.Open();
+                    using (SQLiteCommand cmd = conn.CreateCommand())
+                    {
+                        cmd.CommandText = "SELECT COUNT(*) FROM [sqlite_master] WHERE [type] = 'table' AND [name] = 'HipaaLog'";
+                        return (long)cmd.ExecuteScalar() > 0;
+                    }
+                }
+            }
+            catch (SQLiteException)
+            {
+                return false;
+            }
         }
 
         internal object RestoreActivityLog(string restorePath)
