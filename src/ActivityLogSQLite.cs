@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -97,7 +98,7 @@ namespace Privevex.Noah.ActivityLogSQLite
                 using (SQLiteCommand cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = "INSERT INTO [HipaaLog] ([DateTime], [InteractionId], [UserName], [AccessLevel], [ServerName], [CurrentAppPage], [Label], [RecordIds], [SchemaIds], [Cio], [InstallationType], [ProductArea], [Details], [Category], [IpAddress], [MacAddress], [SessionId], [FormName], [ControlName], [Additional]) VALUES(@DateTime, @InteractionId, @UserName, @AccessLevel, @ServerName, @CurrentAppPage, @Label, @RecordIds, @SchemaIds, @Cio, @InstallationType, @ProductArea, @Details, @Category, @IpAddress, @MacAddress, @SessionId, @FormName, @ControlName, @Additional)";
-                    cmd.Parameters.Add(new SQLiteParameter("@DateTime", hlr.DateTime.ToString("yyyy-MM-dd HH:mm:ss")));
+                    cmd.Parameters.Add(new SQLiteParameter("@DateTime", hlr.DateTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)));
                     cmd.Parameters.Add(new SQLiteParameter("@InteractionId", CheckFieldlengthWithTruncate((hlr.InteractionId == null) ? "null" : hlr.InteractionId, 60, "InteractionId")));
                     cmd.Parameters.Add(new SQLiteParameter("@UserName", CheckFieldlengthWithTruncate((hlr.UserName == null) ? "null" : hlr.UserName, 32, "UserName")));
                     cmd.Parameters.Add(new SQLiteParameter("@AccessLevel", CheckFieldlengthWithTruncate((hlr.AccessLevel.ToString() == null) ? "null" : hlr.AccessLevel.ToString(), 32, "AccessLevel")));
@@ -162,19 +163,25 @@ namespace Privevex.Noah.ActivityLogSQLite
             }
             else if (string.Compare(Path.GetExtension(fullFileName), ".sdf", true) == 0)
             {
+                if (objNextRec != null)
+                    return null;
                 SQLCEReader reader = new SQLCEReader();
-                reader.Initialize();
+                reader.Initialize(fullFileName);
                 reader.GetActivityRecs(0, out migrationRecs, 0, Int32.MaxValue);
-                retList = CEAndHipaaLogAdapter.ConvertList(migrationRecs);
+                retList = CEAndHipaaLogAdapter.ConvertList(migrationRecs.FindAll(rec => startDt <= rec.LogDateTime && rec.LogDateTime <= stopDt));
                 reader.Uninitialize();
+                objNextRec = new ActivityLogNextRec(retList.Count, retList.Count);
             }
             else if (string.Compare(Path.GetExtension(fullFileName), ".dat", true) == 0)
             {
+                if (objNextRec != null)
+                    return null;
                 SQLCEReader reader = new SQLCEReader();
-                reader.Initialize();
+                reader.Initialize(fullFileName);
                 reader.GetActivityRecs(2, out migrationRecs, 0, Int32.MaxValue);
-                retList = CEAndHipaaLogAdapter.ConvertList(migrationRecs);
+                retList = CEAndHipaaLogAdapter.ConvertList(migrationRecs.FindAll(rec => startDt <= rec.LogDateTime && rec.LogDateTime <= stopDt));
                 reader.Uninitialize();
+                objNextRec = new ActivityLogNextRec(retList.Count, retList.Count);
             }
             else
             {
@@ -206,14 +213,16 @@ namespace Privevex.Noah.ActivityLogSQLite
                             return null;
                         }
                         cmd.CommandText = "SELECT * FROM [HipaaLog] WHERE @StartTime <= [DateTime] AND [DateTime] <= @StopTime LIMIT @AOffset,@ALimit";
-                        cmd.Parameters.Add(new SQLiteParameter("@StartTime", startDt.ToString("yyyy-MM-dd HH:mm:ss")));
-                        cmd.Parameters.Add(new SQLiteParameter("@StopTime", stopDt.ToString("yyyy-MM-dd HH:mm:ss")));
+                        cmd.Parameters.Add(new SQLiteParameter("@StartTime", startDt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)));
+                        cmd.Parameters.Add(new SQLiteParameter("@StopTime", stopDt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)));
                         cmd.Parameters.Add(new SQLiteParameter("@AOffset", nextRec.RecNo));
                         cmd.Parameters.Add(new SQLiteParameter("@ALimit", _maxBufferSize));
                     }
                     else
                     {
-                        cmd.CommandText = "SELECT COUNT(*) FROM [HipaaLog]";
+                        cmd.CommandText = "SELECT COUNT(*) FROM [HipaaLog] WHERE @StartTime <= [DateTime] AND [DateTime] <= @StopTime";
+                        cmd.Parameters.Add(new SQLiteParameter("@StartTime", startDt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)));
+                        cmd.Parameters.Add(new SQLiteParameter("@StopTime", stopDt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)));
                         objNextRec = (new ActivityLogNextRec(0, (int)(long)cmd.ExecuteScalar()));
                         if (((ActivityLogNextRec)objNextRec).TotalRecords <= 0)
                         {
@@ -221,8 +230,6 @@ namespace Privevex.Noah.ActivityLogSQLite
                             return null;
                         }
                         cmd.CommandText = "SELECT * FROM [HipaaLog] WHERE @StartTime <= [DateTime] AND [DateTime] <= @StopTime";
-                        cmd.Parameters.Add(new SQLiteParameter("@StartTime", startDt.ToString("yyyy-MM-dd HH:mm:ss")));
-                        cmd.Parameters.Add(new SQLiteParameter("@StopTime", stopDt.ToString("yyyy-MM-dd HH:mm:ss")));
                     }
                     using (SQLiteDataReader reader = cmd.ExecuteReader())
                     {
@@ -243,15 +250,15 @@ namespace Privevex.Noah.ActivityLogSQLite
                             tHlr.RecordIds = reader.GetString(++recIndex);
                             tHlr.SchemaIds = reader.GetString(++recIndex);
                             Enum.TryParse(reader.GetString(++recIndex), out tHlr.Cio);
-                            tHlr.InstallationType = reader.GetString(++recIndex);
+                            tHlr.InstallationType = reader[++recIndex] as string;
                             Enum.TryParse(reader.GetString(++recIndex), out tHlr.ProductArea);
                             tHlr.Details = reader.GetString(++recIndex);
                             Enum.TryParse(reader.GetString(++recIndex), out tHlr.Category);
                             tHlr.IpAddress = reader.GetString(++recIndex);
-                            tHlr.MacAddress = reader.GetString(++recIndex);
-                            tHlr.SessionId = reader.GetString(++recIndex);
-                            tHlr.FormName = reader.GetString(++recIndex);
-                            tHlr.ControlName = reader.GetString(++recIndex);
+                            tHlr.MacAddress = reader[++recIndex] as string;
+                            tHlr.SessionId = reader[++recIndex] as string;
+                            tHlr.FormName = reader[++recIndex] as string;
+                            tHlr.ControlName = reader[++recIndex] as string;
                             tHlr.Additional = reader.GetString(++recIndex);
                             retList.Add(tHlr);
                             (((ActivityLogNextRec)objNextRec).RecNo)++;
@@ -301,14 +308,15 @@ namespace Privevex.Noah.ActivityLogSQLite
 
         public string[] HIPAALogGetArchivedFiles(object callContext)
         {
-            string[] files = Directory.GetFiles(HIPAALogGetArchivedPath(callContext));
+            string path = HIPAALogGetArchivedPath(callContext);
+            string[] files = Directory.Exists(path) ? Directory.GetFiles(path) : new string[0];
             return files;
         }
 
         private DataSet GetNextRecordsToArchive(DateTime stopDate)
         {
             DataSet ds;
-            string strLogDate = stopDate.ToString("yyyy-MM-dd HH:mm:ss");
+            string strLogDate = stopDate.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             using (SQLiteConnection conn = OpenConnection(ActivityLogDatabaseFilePath))
             {
                 using (SQLiteCommand cmd = conn.CreateCommand())
@@ -366,7 +374,11 @@ namespace Privevex.Noah.ActivityLogSQLite
 
         private void ArchiveRecordsThread(DateTime priorToDate)
         {
-            Thread archiveThread = new Thread(() => ArchiveRecords(priorToDate));
+            Thread archiveThread = new Thread(() =>
+            {
+                if (ArchiveRecords(priorToDate) >= 0 && File.Exists(_tempPathFileName))
+                    MoveTempToArchive(_tempPathFileName, _destPathFileName);
+            });
             archiveThread.Start();
         }
 
@@ -383,6 +395,9 @@ namespace Privevex.Noah.ActivityLogSQLite
             ArchiveRecordsRunning = true;
             try
             {
+                if (string.IsNullOrEmpty(_tempPathFileName))
+                    ChangeToNewDb();
+                CopyRecordsToArchive(priorToDate);
                 while (!finished)
                 {
                     before = after;
@@ -407,6 +422,33 @@ namespace Privevex.Noah.ActivityLogSQLite
             return deleted;
         }
 
+        // Copies the records up to the date into the archive's temp file before they are deleted;
+        // with none to copy, no archive file is kept.
+        private void CopyRecordsToArchive(DateTime priorToDate)
+        {
+            const string columns = "[DateTime], [InteractionId], [UserName], [AccessLevel], [ServerName], [CurrentAppPage], [Label], [RecordIds], [SchemaIds], [Cio], [InstallationType], [ProductArea], [Details], [Category], [IpAddress], [MacAddress], [SessionId], [FormName], [ControlName], [Additional]";
+            int copied;
+            CreatePathIfNotExist(_tempPathFileName);
+            CreateDatabaseTables(_tempPathFileName);
+            using (SQLiteConnection conn = OpenConnection(_tempPathFileName))
+            {
+                using (SQLiteCommand cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = "ATTACH DATABASE @FileName AS [Log]";
+                    cmd.Parameters.Add(new SQLiteParameter("@FileName", ActivityLogDatabaseFilePath));
+                    cmd.ExecuteNonQuery();
+                    cmd.CommandText = "INSERT INTO [HipaaLog] (" + columns + ") SELECT " + columns + " FROM [Log].[HipaaLog] WHERE [DateTime] <= @DateTime";
+                    cmd.Parameters.Add(new SQLiteParameter("@DateTime", priorToDate.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)));
+                    copied = cmd.ExecuteNonQuery();
+                }
+            }
+            if (copied == 0)
+            {
+                File.Delete(_tempPathFileName);
+                _destPathFileName = "";
+            }
+        }
+
         public int HIPAALogDeleteRecords(DateTime priorToDate, object callContext)
         {
             int retCount;
@@ -415,7 +457,7 @@ namespace Privevex.Noah.ActivityLogSQLite
                 using (SQLiteCommand cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = "DELETE FROM [HipaaLog] WHERE [DATETIME] <= @DateTime";
-                    cmd.Parameters.Add(new SQLiteParameter("@DateTime", priorToDate.ToString("yyyy-MM-dd HH:mm:ss")));
+                    cmd.Parameters.Add(new SQLiteParameter("@DateTime", priorToDate.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)));
                     retCount = cmd.ExecuteNonQuery();
                     conn.Close();
                 }
@@ -453,18 +495,24 @@ namespace Privevex.Noah.ActivityLogSQLite
 
         private SQLiteConnection OpenConnection(string fileName)
         {
-            int i = GetConnectionNumber(fileName);
-            if (i < 0)
+            lock (_fileAccessLock)
             {
-                InitilizeConnectionList();
-                i = GetConnectionNumber(fileName);
-                _connections[i].FullFileName = fileName;
-                _connections[i].Connection.ConnectionString = BuildConnectionString(fileName);
+                int i = GetConnectionNumber(fileName);
+                if (i < 0)
+                {
+                    InitilizeConnectionList();
+                    i = GetConnectionNumber(fileName);
+                    _connections[i].FullFileName = fileName;
+                    _connections[i].Connection.ConnectionString = BuildConnectionString(fileName);
+                    // Callers dispose the connection when done with it: it then leaves the list.
+                    DbFileConnection fc = _connections[i];
+                    fc.Connection.Disposed += (sender, e) => { lock (_fileAccessLock) _connections.Remove(fc); };
+                }
+                if (_connections[i].Connection.State == ConnectionState.Closed)
+                    _connections[i].Connection.Open();
+                _connections[i].InUse = true;
+                return _connections[i].Connection;
             }
-            if (_connections[i].Connection.State == ConnectionState.Closed)
-                _connections[i].Connection.Open();
-            _connections[i].InUse = true;
-            return _connections[i].Connection;
         }
 
         private int GetConnectionNumber(string fileName)
@@ -524,23 +572,26 @@ namespace Privevex.Noah.ActivityLogSQLite
 
         private void CloseConnectionForDispose()
         {
-            int myCount = _connections.Count;
-            for (int i = --myCount; i >= 0; i--)
+            lock (_fileAccessLock)
             {
-                if (!_connections[i].InUse)
+                int myCount = _connections.Count;
+                for (int i = --myCount; i >= 0; i--)
                 {
-                    switch (_connections[i].Connection.State)
+                    if (!_connections[i].InUse)
                     {
-                        case System.Data.ConnectionState.Broken:
-                        case System.Data.ConnectionState.Closed:
-                            break;
-                        case System.Data.ConnectionState.Open:
-                            _connections[i].Connection.Close();
-                            break;
-                        default:
-                            break;
+                        switch (_connections[i].Connection.State)
+                        {
+                            case System.Data.ConnectionState.Broken:
+                            case System.Data.ConnectionState.Closed:
+                                break;
+                            case System.Data.ConnectionState.Open:
+                                _connections[i].Connection.Close();
+                                break;
+                            default:
+                                break;
+                        }
+                        _connections.Remove(_connections[i]);
                     }
-                    _connections.Remove(_connections[i]);
                 }
             }
         }
@@ -634,8 +685,8 @@ namespace Privevex.Noah.ActivityLogSQLite
                         cmd.CommandText = "INSERT INTO [CreationInfo] ([InfoName],[Info]) VALUES ('Info',@Info)";
                         cmd.Parameters.Add(new SQLiteParameter("@Info", creationInfo1));
                         cmd.ExecuteNonQuery();
-                        string creationInfo2 = "DatabaseVersion=" + "1";
-                        cmd.CommandText = "INSERT INTO [CreationInfo] ([InfoName],[Info]) VALUES ('Info',@Info)";
+                        string creationInfo2 = "1";
+                        cmd.CommandText = "INSERT INTO [CreationInfo] ([InfoName],[Info]) VALUES ('DatabaseVersion',@Info)";
                         cmd.Parameters.Clear();
                         cmd.Parameters.Add(new SQLiteParameter("@Info", creationInfo2));
                         cmd.ExecuteNonQuery();
@@ -733,7 +784,7 @@ namespace Privevex.Noah.ActivityLogSQLite
                     {
                         if (reader.Read())
                         {
-                            version = reader.GetInt32(0);
+                            version = Convert.ToInt32(reader[0]);
                         }
                         else
                         {
@@ -818,7 +869,8 @@ namespace Privevex.Noah.ActivityLogSQLite
                     }
                     catch { }
                 }
-                ChangeToNewDb();
+                if (!_deleteCalledByArchive)
+                    ChangeToNewDb();
             }
         }
 

@@ -24,16 +24,16 @@ namespace Privevex.Noah.ActivityLogSQLite
         SqlCeConnection CEConnection = null;
 
         // Open SQLCE Connection
-        public void Initialize()
+        public void Initialize(string fileName = null)
         {
             Uninitialize();
             CEConnection = new SqlCeConnection();
-            var connString = BuildConnectionString(ActivityLogDatabaseFilePath);
+            var connString = BuildConnectionString(fileName ?? ActivityLogDatabaseFilePath);
             if (connString != String.Empty)
             {
                 DBEncryptionUtil.DBDecrypt _DBDecrypt = new DBEncryptionUtil.DBDecrypt();
                 _DBDecrypt.Activate();
-                CEConnection.ConnectionString = BuildConnectionString(ActivityLogDatabaseFilePath);
+                CEConnection.ConnectionString = BuildConnectionString(fileName ?? ActivityLogDatabaseFilePath);
                 CEConnection.Open();
             }
         }
@@ -94,7 +94,7 @@ namespace Privevex.Noah.ActivityLogSQLite
         public int GetMaxID(string TableName, string ColumnName)
         {
             string sql = "Select Max([" + ColumnName.Replace("]", "]]") + "]) From [" + TableName.Replace("]", "]]") + "]";
-            SqlCeCommand command = new SqlCeCommand(sql, CEConnection);
+            using SqlCeCommand command = new SqlCeCommand(sql, CEConnection);
             var result = command.ExecuteScalar();
             return (result.Equals(DBNull.Value)) ? 0 : (int)result;
         }
@@ -102,7 +102,7 @@ namespace Privevex.Noah.ActivityLogSQLite
         public int GetNoOfRecs(string tableName)
         {
             string sql = "Select Count(*) From [" + tableName.Replace("]", "]]") + "]";
-            SqlCeCommand command = new SqlCeCommand(sql, CEConnection);
+            using SqlCeCommand command = new SqlCeCommand(sql, CEConnection);
             return (int)command.ExecuteScalar();
         }
 
@@ -110,7 +110,7 @@ namespace Privevex.Noah.ActivityLogSQLite
         {
             migrationsRecs = new List<MigrationRec>();
             string sql = (version == 2) ? Properties.Settings.Default.LatestTableMigrateQuery : Properties.Settings.Default.OldTableMigrateQuery;
-            SqlCeCommand command = new SqlCeCommand(sql, CEConnection);
+            using SqlCeCommand command = new SqlCeCommand(sql, CEConnection);
             command.Parameters.Add("@ID", SqlDbType.Int).Value = minID;
             command.Parameters.Add("@MaxID", SqlDbType.Int).Value = maxID;
             using (var reader = command.ExecuteReader(CommandBehavior.SequentialAccess))
@@ -125,30 +125,30 @@ namespace Privevex.Noah.ActivityLogSQLite
                     migrationRec.LogDateTime = (DateTime) reader[1];
                     migrationRec.Rec = new NoahDataObjects.HIPAALogRec();
                     migrationRec.Rec.DateTime = (DateTime) reader[1];
-                    migrationRec.Rec.InteractionId = (string) reader[2];
-                    migrationRec.Rec.UserName = (string) reader[3];
+                    migrationRec.Rec.InteractionId = reader[2] as string;
+                    migrationRec.Rec.UserName = reader[3] as string;
                     migrationRec.Rec.AccessLevel = (NoahDataObjects.AccessLevel) Convert.ToInt32(reader[4]);
-                    migrationRec.Rec.ServerName = (string) reader[5];
-                    migrationRec.Rec.Label = (string) reader[6];
-                    migrationRec.Rec.RecordIds = (string) reader[7];
-                    migrationRec.Rec.SchemaIds = (string) reader[8];
+                    migrationRec.Rec.ServerName = reader[5] as string;
+                    migrationRec.Rec.Label = reader[6] as string;
+                    migrationRec.Rec.RecordIds = reader[7] as string;
+                    migrationRec.Rec.SchemaIds = reader[8] as string;
                     migrationRec.Rec.Cio = (NoahDataObjects.Cio) Convert.ToInt32(reader[9]);
-                    migrationRec.Rec.InstallationType = (string) reader[10];
+                    migrationRec.Rec.InstallationType = reader[10] as string;
                     migrationRec.Rec.ProductArea = (NoahDataObjects.ProductArea) Convert.ToInt32(reader[11]);
-                    migrationRec.Rec.Details = (string) reader[12];
+                    migrationRec.Rec.Details = reader[12] as string;
                     migrationRec.Rec.Category = (NoahDataObjects.ActivityCategory) Convert.ToInt32(reader[13]);
-                    migrationRec.Rec.IpAddress = (string) reader[14];
-                    migrationRec.Rec.Additional = (string) reader[15];
+                    migrationRec.Rec.IpAddress = reader[14] as string;
+                    migrationRec.Rec.Additional = reader[15] as string;
                     if (version >= 2)
                     {
-                        migrationRec.Rec.FormName = (string)reader[16];
-                        migrationRec.Rec.ControlName = (string)reader[17];
-                        migrationRec.Rec.CurrentAppPage = (string)reader[18];
+                        migrationRec.Rec.FormName = reader[16] as string;
+                        migrationRec.Rec.ControlName = reader[17] as string;
+                        migrationRec.Rec.CurrentAppPage = reader[18] as string;
                     }
                     if (version >= 3)
                     {
-                        migrationRec.Rec.MacAddress = (string)reader[19];
-                        migrationRec.Rec.SessionId = (string)reader[20];
+                        migrationRec.Rec.MacAddress = reader[19] as string;
+                        migrationRec.Rec.SessionId = reader[20] as string;
                     }
                     migrationsRecs.Add(migrationRec);
 

@@ -144,60 +144,65 @@ namespace Privevex.Noah.ActivityLogSQLite
             CEReader.Initialize();
             LiteWriter.Initialize();
 
-            //Declaring varaible to store record list
-            List<MigrationRec> migrationRecs;
-
-            //If existing is in v1 then migrate to v2
-            if (MigrationStateAL == ServerSettings.SQLCEtoSQLiteEnum.Version1)
+            try
             {
-                CEReader.GetActivityRecs(1, out migrationRecs, 0, Int32.MaxValue);
+                //Declaring varaible to store record list
+                List<MigrationRec> migrationRecs;
 
-                foreach (MigrationRec mLog in migrationRecs)
+                //If existing is in v1 then migrate to v2
+                if (MigrationStateAL == ServerSettings.SQLCEtoSQLiteEnum.Version1)
                 {
-                    mLog.Rec.Additional = (string.IsNullOrEmpty(mLog.Rec.Additional) ? "" : (mLog.Rec.Additional)) + "            ";
-                    LiteWriter.InsertRec(mLog);
-                }
-            }
+                    CEReader.GetActivityRecs(1, out migrationRecs, 0, Int32.MaxValue);
 
-            //if exisiting is in v2 then migrate to v3
-            if (MigrationStateAL == ServerSettings.SQLCEtoSQLiteEnum.Version1 ||
-                MigrationStateAL == ServerSettings.SQLCEtoSQLiteEnum.Version2)
-            {
-                CEReader.GetActivityRecs(2, out migrationRecs, 0, Int32.MaxValue);
-
-                //if v1, then do nothing
-                foreach (MigrationRec mLog in migrationRecs)
-                {
-                    if (mLog.Rec.CurrentAppPage == null)
-                    {
-                        LiteWriter.InsertRec(mLog);
-                    }
-                }
-
-                //if v2, then migrate
-                foreach (MigrationRec mLog in migrationRecs)
-                {
-                    if (mLog.Rec.CurrentAppPage != null)
+                    foreach (MigrationRec mLog in migrationRecs)
                     {
                         mLog.Rec.Additional = (string.IsNullOrEmpty(mLog.Rec.Additional) ? "" : (mLog.Rec.Additional)) + "            ";
                         LiteWriter.InsertRec(mLog);
                     }
                 }
-            }
 
-            //if exisiting is in v3 then migrate to v4
-            if (MigrationStateAL == ServerSettings.SQLCEtoSQLiteEnum.Version3)
-            {
-                CEReader.GetActivityRecs(3, out migrationRecs, 0, Int32.MaxValue);
-
-                foreach (MigrationRec mLog in migrationRecs)
+                //if exisiting is in v2 then migrate to v3
+                if (MigrationStateAL == ServerSettings.SQLCEtoSQLiteEnum.Version1 ||
+                    MigrationStateAL == ServerSettings.SQLCEtoSQLiteEnum.Version2)
                 {
-                    LiteWriter.InsertRec(mLog);
+                    CEReader.GetActivityRecs(2, out migrationRecs, 0, Int32.MaxValue);
+
+                    //if v1, then do nothing
+                    foreach (MigrationRec mLog in migrationRecs)
+                    {
+                        if (mLog.Rec.CurrentAppPage == null)
+                        {
+                            LiteWriter.InsertRec(mLog);
+                        }
+                    }
+
+                    //if v2, then migrate
+                    foreach (MigrationRec mLog in migrationRecs)
+                    {
+                        if (mLog.Rec.CurrentAppPage != null)
+                        {
+                            mLog.Rec.Additional = (string.IsNullOrEmpty(mLog.Rec.Additional) ? "" : (mLog.Rec.Additional)) + "            ";
+                            LiteWriter.InsertRec(mLog);
+                        }
+                    }
+                }
+
+                //if exisiting is in v3 then migrate to v4
+                if (MigrationStateAL == ServerSettings.SQLCEtoSQLiteEnum.Version3)
+                {
+                    CEReader.GetActivityRecs(3, out migrationRecs, 0, Int32.MaxValue);
+
+                    foreach (MigrationRec mLog in migrationRecs)
+                    {
+                        LiteWriter.InsertRec(mLog);
+                    }
                 }
             }
-
-            LiteWriter.Uninitialize();
-            CEReader.Uninitialize();
+            finally
+            {
+                LiteWriter.Uninitialize();
+                CEReader.Uninitialize();
+            }
         }
         #endregion
         #region downward compatibility

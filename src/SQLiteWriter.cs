@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Data.SQLite;
+using System.Globalization;
 using System.IO;
 using Privevex.Noah.ActivityLogSQLite;
 using System.Runtime.CompilerServices;
@@ -57,7 +58,7 @@ namespace Privevex.Noah.ActivityLogSQLite
         internal int GetNoOfRecs(string tableName)
         {
             string sql = "Select Count(*) From [" + tableName.Replace("]", "]]") + "]";
-            SQLiteCommand command = new SQLiteCommand(sql, SQLiteConnection);
+            using SQLiteCommand command = new SQLiteCommand(sql, SQLiteConnection);
             return (int)((long)command.ExecuteScalar());
         }
 
@@ -80,15 +81,15 @@ namespace Privevex.Noah.ActivityLogSQLite
         public void CleanTable(string tableName)
         {
             string sql = "Delete from [" + tableName.Replace("]", "]]") + "]";
-            SQLiteCommand command = new SQLiteCommand(sql, SQLiteConnection);
+            using SQLiteCommand command = new SQLiteCommand(sql, SQLiteConnection);
             command.ExecuteNonQuery();
         }
 
         public void InsertRec(MigrationRec rec)
         {
-            SQLiteCommand cmd = SQLiteConnection.CreateCommand();
+            using SQLiteCommand cmd = SQLiteConnection.CreateCommand();
             cmd.CommandText = "INSERT INTO [HipaaLog] ([DateTime], [InteractionId], [UserName], [AccessLevel], [ServerName], [CurrentAppPage], [Label], [RecordIds], [SchemaIds], [Cio], [InstallationType], [ProductArea], [Details], [Category], [IpAddress], [MacAddress], [SessionId], [FormName], [ControlName], [Additional]) VALUES(@DateTime, @InteractionId, @UserName, @AccessLevel, @ServerName, @CurrentAppPage, @Label, @RecordIds, @SchemaIds, @Cio, @InstallationType, @ProductArea, @Details, @Category, @IpAddress, @MacAddress, @SessionId, @FormName, @ControlName, @Additional)";
-            cmd.Parameters.Add(new SQLiteParameter("@DateTime", rec.Rec.DateTime.ToString("yyyy-MM-dd HH:mm:ss")));
+            cmd.Parameters.Add(new SQLiteParameter("@DateTime", rec.Rec.DateTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)));
             cmd.Parameters.Add(new SQLiteParameter("@InteractionId", CheckFieldlengthWithTruncate((rec.Rec.InteractionId == null) ? "null" : rec.Rec.InteractionId, 60, "InteractionId")));
             cmd.Parameters.Add(new SQLiteParameter("@UserName", CheckFieldlengthWithTruncate((rec.Rec.UserName == null) ? "null" : rec.Rec.UserName, 32, "UserName")));
             cmd.Parameters.Add(new SQLiteParameter("@AccessLevel", CheckFieldlengthWithTruncate((rec.Rec.AccessLevel.ToString() == null) ? "null" : rec.Rec.AccessLevel.ToString(), 32, "AccessLevel")));

@@ -1,6 +1,6 @@
 // Replacement for SQL Server Compact's provider (System.Data.SqlServerCe), which is Windows-only and not served:
 // it hands on to System.Data.SQLite, so an .sdf here is an SQLite file. A Password in the connection string is
-// dropped, a missing file is not created, integers come back as Int32 and a NULL value as null.
+// dropped, a missing file is not created and integers come back as Int32.
 using System.Data.Common;
 using System.Data.SQLite;
 
@@ -50,7 +50,7 @@ namespace System.Data.SqlServerCe
         }
     }
 
-    public class SqlCeCommand
+    public class SqlCeCommand : IDisposable
     {
         readonly SQLiteCommand _command;
 
@@ -71,6 +71,11 @@ namespace System.Data.SqlServerCe
         public SqlCeDataReader ExecuteReader(CommandBehavior behavior)
         {
             return new SqlCeDataReader(_command.ExecuteReader(behavior));
+        }
+
+        public void Dispose()
+        {
+            _command.Dispose();
         }
     }
 
@@ -93,8 +98,6 @@ namespace System.Data.SqlServerCe
             get
             {
                 object value = _reader[ordinal];
-                if (value is DBNull)
-                    return null;
                 return (value is long) ? (int)(long)value : value;
             }
         }

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using NoahDataInterfaces;
 using NoahDataObjects;
 using Xunit;
@@ -46,6 +48,22 @@ namespace Privevex.Noah.ActivityLogSQLite.Tests
             return log.HIPAALogRetrieveRecs(ref nextRec, DateTime.MinValue, DateTime.MaxValue, null).Select(rec => rec.Details).ToArray();
         }
 
+        static object Scalar(string fileName, string sql)
+        {
+            using (SQLiteConnection conn = new SQLiteConnection("Data Source=" + fileName))
+            {
+                conn.Open();
+                return new SQLiteCommand(sql, conn).ExecuteScalar();
+            }
+        }
+
+        // The Details held by the one archive file in the archive folder.
+        static string ArchivedDetails()
+        {
+            string archive = Assert.Single(Directory.GetFiles(Path.Combine(DataFolder, "Data"), "*.noah4HipaaLog"));
+            return (string)Scalar(archive, "SELECT GROUP_CONCAT([Details]) FROM [HipaaLog]");
+        }
+
         // An older log as SQL Server Compact kept it (an SQLite file here), of table version 1, 2 or 3.
         static void CreateCEDatabase(int version, int rows)
         {
@@ -78,11 +96,8 @@ namespace Privevex.Noah.ActivityLogSQLite.Tests
         public void InitCreatesTheDatabaseAndKeepsItsRecords()
         {
             ActivityLogSQLite log = LogWith("kept");
-            using (SQLiteConnection conn = new SQLiteConnection("Data Source=" + ActivityLogSQLite.ActivityLogDatabaseFilePath))
-            {
-                conn.Open();
-                Assert.Equal(2L, new SQLiteCommand("SELECT COUNT(*) FROM [sqlite_master] WHERE [name] IN ('HipaaLog', 'CreationInfo')", conn).ExecuteScalar());
-            }
+            Assert.Equal(2L, Scalar(ActivityLogSQLite.ActivityLogDatabaseFilePath, "SELECT COUNT(*) FROM [sqlite_master] WHERE [name] IN ('HipaaLog', 'CreationInfo')"));
+            Assert.Equal("2", Scalar(ActivityLogSQLite.ActivityLogDatabaseFilePath, "SELECT [Info] FROM [CreationInfo] WHERE [InfoName] = 'DatabaseVersion'"));
 
             new ActivityLogSQLite().Init();
 
@@ -110,14 +125,21 @@ namespace Privevex.Noah.ActivityLogSQLite.Tests
             foreach (var field in typeof(HIPAALogRec).GetFields())
                 Assert.Equal(field.GetValue(sent), field.GetValue(read));
 
-            log.HIPAALogAddRec(Rec("later inside", Day1.AddDays(2)), null);
-            Assert.Equal("later inside", Assert.Single(log.HIPAALogRetrieveRecs(ref nextRec, Day1.AddHours(1), Day1.AddDays(2), null)).Details);
+            Assert.Null(log.HIPAALogRetrieveRecs(ref nextRec, Day1.AddHours(1), Day1.AddDays(2), null));
+
+            // Rows from before the version 2 columns, or logged without InstallationType, hold NULL there.
+            Scalar(ActivityLogSQLite.ActivityLogDatabaseFilePath, "UPDATE [HipaaLog] SET [InstallationType] = NULL, [MacAddress] = NULL, [SessionId] = NULL, [FormName] = NULL, [ControlName] = NULL");
+            nextRec = null;
+            read = log.HIPAALogRetrieveRecs(ref nextRec, DateTime.MinValue, DateTime.MaxValue, null)[0];
+            Assert.Equal(new string[5], new[] { read.InstallationType, read.MacAddress, read.SessionId, read.FormName, read.ControlName });
         }
 
         [Fact]
         public void SizeCountsTheRecords()
         {
             Assert.Equal(3, LogWith("a", "b", "c").HIPAALogSize());
+            // Each connection leaves the connection list once its caller disposes it.
+            Assert.Empty((List<DbFileConnection>)typeof(ActivityLogSQLite).GetField("_connections", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
         }
 
         [Fact]
@@ -136,6 +158,24 @@ namespace Privevex.Noah.ActivityLogSQLite.Tests
 
             Assert.Equal(0, log.HIPAALogArchiveRecords(Day1.AddDays(1), null));
             Assert.Equal(new[] { "c" }, ReadAll(log));
+            Assert.Equal("a,b", ArchivedDetails());
+        }
+
+        [Fact]
+        public void ALogPastItsMaximumSizeIsArchivedInTheBackground()
+        {
+            ActivityLogSQLite log = LogWith("a", "b");
+            var settings = (System.Configuration.ApplicationSettingsBase)typeof(ActivityLogSQLite).Assembly
+                .GetType("Privevex.Noah.ActivityLogSQLite.Properties.Settings").GetProperty("Default").GetValue(null);
+            settings["MaxDatabaseFileSizeInMB"] = 0;
+            new ActivityLogSQLite().Init();
+            settings["MaxDatabaseFileSizeInMB"] = 4090;
+
+            string archiveFolder = Path.Combine(DataFolder, "Data");
+            for (int i = 0; i < 100 && !(Directory.Exists(archiveFolder) && Directory.GetFiles(archiveFolder, "*.noah4HipaaLog").Length > 0); i++)
+                Thread.Sleep(100);
+            Assert.Equal("a,b", ArchivedDetails());
+            Assert.Equal(0, log.HIPAALogSize());
         }
 
         [Fact]
@@ -155,8 +195,10 @@ namespace Privevex.Noah.ActivityLogSQLite.Tests
             HIPAALogRec old = Assert.Single(log.HIPAALogRetrieveArchivedRecords(ref nextRec, DateTime.MinValue, DateTime.MaxValue, "Old.noah4HipaaLog", null));
             Assert.Equal(new object[] { new DateTime(2024, 5, 6, 7, 8, 9), "old user", Cio.Open, "old details", ActivityCategory.Login, "additional" },
                 new object[] { old.DateTime, old.UserName, old.Cio, old.Details, old.Category, old.Additional });
+            File.Move(SQLCEReader.ActivityLogDatabaseFilePath, "Old.sdf");
             nextRec = null;
-            Assert.Equal(new[] { "ce 1", "ce 2" }, log.HIPAALogRetrieveArchivedRecords(ref nextRec, DateTime.MinValue, DateTime.MaxValue, "Old.sdf", null).Select(rec => rec.Details));
+            Assert.Equal(new[] { "ce 1" }, log.HIPAALogRetrieveArchivedRecords(ref nextRec, DateTime.MinValue, new DateTime(2025, 1, 1), "Old.sdf", null).Select(rec => rec.Details));
+            Assert.Null(log.HIPAALogRetrieveArchivedRecords(ref nextRec, DateTime.MinValue, new DateTime(2025, 1, 1), "Old.sdf", null));
         }
 
         [Fact]
@@ -166,6 +208,7 @@ namespace Privevex.Noah.ActivityLogSQLite.Tests
             string backup = Path.Combine(DataFolder, "Backup.dat");
 
             Assert.Equal("", log.HIPAALogGetArchivedPath(null));
+            Assert.Empty(log.HIPAALogGetArchivedFiles(null));
             Assert.Equal("", ((IDictionary<string, object>)log.HIPAALogBackupActivityLog(backup, null))["TempFileName"]);
             Assert.False(File.Exists(backup));
         }
