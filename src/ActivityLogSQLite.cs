@@ -31,8 +31,8 @@ namespace Privevex.Noah.ActivityLogSQLite
         static int _lcid = 0x409;
 
         static object _fileAccessLock = new object();
-        static ReaderWriterLockSlim ArchiveRecordsLock1 = new ReaderWriterLockSlim();
-        static ReaderWriterLockSlim ArchiveRecordsLock2 = new ReaderWriterLockSlim();
+        static ReaderWriterLockSlim ArchiveRecordsLock = new ReaderWriterLockSlim();
+        static ReaderWriterLockSlim RetrieveRecordsLock = new ReaderWriterLockSlim();
         static volatile bool ArchiveRecordsRunning;
 
         static string _connectionString = "";
@@ -134,12 +134,12 @@ namespace Privevex.Noah.ActivityLogSQLite
         {
             try
             {
-                ArchiveRecordsLock2.EnterReadLock();
+                RetrieveRecordsLock.EnterReadLock();
                 return RetriveRecords(ref objNextRec, startDt, stopDt, "");
             }
             finally
             {
-                ArchiveRecordsLock2.ExitReadLock();
+                RetrieveRecordsLock.ExitReadLock();
             }
         }
 
@@ -391,7 +391,7 @@ namespace Privevex.Noah.ActivityLogSQLite
             int nbr;
             int deleted = 0;
             CheckFileSizeAndMoveIfNeeded();
-            ArchiveRecordsLock1.EnterReadLock();
+            ArchiveRecordsLock.EnterReadLock();
             ArchiveRecordsRunning = true;
             try
             {
@@ -417,7 +417,7 @@ namespace Privevex.Noah.ActivityLogSQLite
             {
                 ArchiveRecordsRunning = false;
                 _deleteCalledByArchive = false;
-                ArchiveRecordsLock1.ExitReadLock();
+                ArchiveRecordsLock.ExitReadLock();
             }
             return deleted;
         }
@@ -681,19 +681,18 @@ namespace Privevex.Noah.ActivityLogSQLite
                 {
                     using (SQLiteCommand cmd = conn.CreateCommand())
                     {
-                        string creationInfo1 = "DateTime=" + DateTime.UtcNow.ToLocalTime().ToShortDateString() + ' ' + DateTime.UtcNow.ToLocalTime().ToShortTimeString();
+                        string creationInfo = "DateTime=" + DateTime.UtcNow.ToLocalTime().ToShortDateString() + ' ' + DateTime.UtcNow.ToLocalTime().ToShortTimeString();
                         cmd.CommandText = "INSERT INTO [CreationInfo] ([InfoName],[Info]) VALUES ('Info',@Info)";
-                        cmd.Parameters.Add(new SQLiteParameter("@Info", creationInfo1));
+                        cmd.Parameters.Add(new SQLiteParameter("@Info", creationInfo));
                         cmd.ExecuteNonQuery();
-                        string creationInfo2 = "1";
                         cmd.CommandText = "INSERT INTO [CreationInfo] ([InfoName],[Info]) VALUES ('DatabaseVersion',@Info)";
                         cmd.Parameters.Clear();
-                        cmd.Parameters.Add(new SQLiteParameter("@Info", creationInfo2));
+                        cmd.Parameters.Add(new SQLiteParameter("@Info", "1"));
                         cmd.ExecuteNonQuery();
-                        creationInfo1 = "MachineName=" + Environment.MachineName;
+                        creationInfo = "MachineName=" + Environment.MachineName;
                         cmd.CommandText = "INSERT INTO [CreationInfo] ([InfoName],[Info]) VALUES ('Info',@Info)";
                         cmd.Parameters.Clear();
-                        cmd.Parameters.Add(new SQLiteParameter("@Info", creationInfo1));
+                        cmd.Parameters.Add(new SQLiteParameter("@Info", creationInfo));
                         cmd.ExecuteNonQuery();
                     }
                 }
@@ -1002,13 +1001,13 @@ namespace Privevex.Noah.ActivityLogSQLite
             return ret;
         }
 
-        private string GetNewFileNameForSure(string oldFullFileName, string newFileName)
+        private string GetNewFileNameForSure(string path, string newFileName)
         {
-            string testName = Path.Combine(oldFullFileName, newFileName);
+            string testName = Path.Combine(path, newFileName);
 
             for (int i = 1; File.Exists(testName); i++)
             {
-                testName = Path.Combine(oldFullFileName, Path.GetFileNameWithoutExtension(newFileName) + "-" + i + Path.GetExtension(newFileName));
+                testName = Path.Combine(path, Path.GetFileNameWithoutExtension(newFileName) + "-" + i + Path.GetExtension(newFileName));
             }
             return testName;
         }

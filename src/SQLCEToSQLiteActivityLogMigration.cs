@@ -55,47 +55,47 @@ namespace Privevex.Noah.ActivityLogSQLite
                 var migratedStatus = Tuple.Create(true, ServerSettings.SQLCEtoSQLiteEnum.NONE);
                 if (File.Exists(CEDatabasePath()))
                 {
-                    var retval1 = _DBDecrypt.Activate();
+                    var decrypted = _DBDecrypt.Activate();
                     if (ProgressCallback != null)
                     {
-                        var encryptMsg = Properties.Resources.strDecryption + " " + ((retval1) ? Properties.Resources.strDecryptionComplete : Properties.Resources.strEncryptionIncomplete);
-                        ProgressCallback(MigratingDB, encryptMsg, (int)Settings.Default.ProgressDefaultUpdateNo, 100);
+                        var decryptMsg = Properties.Resources.strDecryption + " " + ((decrypted) ? Properties.Resources.strDecryptionComplete : Properties.Resources.strEncryptionIncomplete);
+                        ProgressCallback(MigratingDB, decryptMsg, (int)Settings.Default.ProgressDefaultUpdateNo, 100);
                         Thread.Sleep((int)Settings.Default.ProgressUpdate * 1000);
                     }
-                    if (!retval1)
+                    if (!decrypted)
                     {
                         migratedStatus = Tuple.Create(false, ServerSettings.SQLCEtoSQLiteEnum.NONE);
                         return migratedStatus;
                     }
                     ProgressDefaultUpdateNo *= 2;
-                    var retval2 = true;
-                    migratedStatus = Tuple.Create(retval2, MigrationStateAL);
+                    var migrated = true;
+                    migratedStatus = Tuple.Create(migrated, MigrationStateAL);
                     //Perform the migration process
                     MigrateData();
 
-                    if (retval2)
+                    if (migrated)
                     {
                         DBEncryptionUtil.DBSettings.UpdateSQLCEtoSQLiteFlag(ServerSettings.SQLCEtoSQLiteEnum.Done);
                         if (ProgressCallback != null)
                             ProgressCallback(MigratingDB, Properties.Resources.strAllDone, (int)ProgressDefaultUpdateNo, (int)ProgressDefaultUpdateNo);
                     }
 
-                    return Tuple.Create(retval2, ServerSettings.SQLCEtoSQLiteEnum.Done);
+                    return Tuple.Create(migrated, ServerSettings.SQLCEtoSQLiteEnum.Done);
                 }
                 else
                 {
-                    var retval2 = _DBDecrypt.Activate();
+                    var decrypted = _DBDecrypt.Activate();
                     if (ProgressCallback != null)
                     {
-                        var encryptMsg = Properties.Resources.strDecryption + " " + ((retval2) ? Properties.Resources.strDecryptionComplete : Properties.Resources.strEncryptionIncomplete);
-                        ProgressCallback(MigratingDB, encryptMsg, (int)Settings.Default.ProgressDefaultUpdateNo, 100);
+                        var decryptMsg = Properties.Resources.strDecryption + " " + ((decrypted) ? Properties.Resources.strDecryptionComplete : Properties.Resources.strEncryptionIncomplete);
+                        ProgressCallback(MigratingDB, decryptMsg, (int)Settings.Default.ProgressDefaultUpdateNo, 100);
                         Thread.Sleep((int)Settings.Default.ProgressUpdate * 1000);
                     }
-                    migratedStatus = Tuple.Create(retval2, MigrationStateAL);
+                    migratedStatus = Tuple.Create(decrypted, MigrationStateAL);
                     //Perform the migration process
                     MigrateData();
 
-                    if (retval2)
+                    if (decrypted)
                     {
                         //IF successful, update flag to DONE'
                         DBEncryptionUtil.DBSettings.UpdateSQLCEtoSQLiteFlag(ServerSettings.SQLCEtoSQLiteEnum.Done);
@@ -103,7 +103,7 @@ namespace Privevex.Noah.ActivityLogSQLite
                             ProgressCallback(MigratingDB, Properties.Resources.strAllDone, (int)ProgressDefaultUpdateNo, (int)ProgressDefaultUpdateNo);
 
                     }
-                    return Tuple.Create(retval2, ServerSettings.SQLCEtoSQLiteEnum.Done);
+                    return Tuple.Create(decrypted, ServerSettings.SQLCEtoSQLiteEnum.Done);
                 }
             }
         }
@@ -114,14 +114,14 @@ namespace Privevex.Noah.ActivityLogSQLite
         {
 
             string backupPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Global.HIMSNoah, "DatabaseBackUp.sdf");
-            string SQLCE1DatabaseFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Global.HIMSNoah, "Database.sdf");
+            string ceDatabaseFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Global.HIMSNoah, "Database.sdf");
             if (File.Exists(backupPath))
             {
                 File.Delete(backupPath);
             }
-            if (File.Exists(SQLCE1DatabaseFilePath))
+            if (File.Exists(ceDatabaseFilePath))
             {
-                File.Move(SQLCE1DatabaseFilePath, backupPath);
+                File.Move(ceDatabaseFilePath, backupPath);
             }
 
         }
@@ -138,8 +138,8 @@ namespace Privevex.Noah.ActivityLogSQLite
         private void MigrateData()
         {
             MigrationStateAL = DBEncryptionUtil.DBSettings.GetUpdatedSQLCEtoSQLiteFlag();
-            var sQLCE1DatabaseFilePath = CEDatabasePath();
-            if (!File.Exists(sQLCE1DatabaseFilePath))
+            var ceDatabaseFilePath = CEDatabasePath();
+            if (!File.Exists(ceDatabaseFilePath))
                 return;
             CEReader.Initialize();
             LiteWriter.Initialize();
