@@ -574,8 +574,7 @@ namespace Privevex.Noah.ActivityLogSQLite
         {
             lock (_fileAccessLock)
             {
-                int myCount = _connections.Count;
-                for (int i = --myCount; i >= 0; i--)
+                for (int i = _connections.Count - 1; i >= 0; i--)
                 {
                     if (!_connections[i].InUse)
                     {
@@ -929,11 +928,11 @@ namespace Privevex.Noah.ActivityLogSQLite
 
                     cmd.CommandText = "SELECT MIN([DateTime]) FROM [HipaaLog]";
                     storedDateTimeString = Convert.ToString(cmd.ExecuteScalar());
-                    bool retVal0 = DateTime.TryParse(storedDateTimeString, out dateCal);
+                    DateTime.TryParse(storedDateTimeString, out dateCal);
                     pagingFirstDate = Convert.ToDateTime(storedDateTimeString);
                     cmd.CommandText = "SELECT MAX([DateTime]) FROM [HipaaLog]";
                     storedDateTimeString = Convert.ToString(cmd.ExecuteScalar());
-                    bool retVal1 = DateTime.TryParse(storedDateTimeString, out dateCal);
+                    DateTime.TryParse(storedDateTimeString, out dateCal);
                     pagingLastDate = Convert.ToDateTime(storedDateTimeString);
 
 

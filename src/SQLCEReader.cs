@@ -60,29 +60,28 @@ namespace Privevex.Noah.ActivityLogSQLite
         {
             string ConnectionString = null;
             DBEncryptionUtil.DBDecrypt _DBDecrypt = new DBEncryptionUtil.DBDecrypt();
-            bool retVal = _DBDecrypt.Activate();
+            _DBDecrypt.Activate();
             // VAlue to be retrieved from Noah4.DBPasswordProtect
             string pDBPasswordProtect = null;
 
             pDBPasswordProtect = Privevex.Noah.ActivityLogSQLite.Properties.Settings.Default.SitePassPhrase;
-            string path = fileName;
             if (pDBPasswordProtect == null)
             {
-                ConnectionString = "Data Source = " + path + ";";
+                ConnectionString = "Data Source = " + fileName + ";";
             }
             else
             {
                 double flag = Program.GetConversionFlag();
                 if (flag == 1)
                 {
-                    ConnectionString = "Data Source = " + path + "; Password = ;";
+                    ConnectionString = "Data Source = " + fileName + "; Password = ;";
                 }
                 else
                 {
                     PassPhraseDecoder passPhraseDecoder = new PassPhraseDecoder();
                     string value = passPhraseDecoder.Decode(pDBPasswordProtect);
 
-                    ConnectionString = "Data Source = " + path + "; Password=\"" + value + "\";";
+                    ConnectionString = "Data Source = " + fileName + "; Password=\"" + value + "\";";
                 }
             }
 

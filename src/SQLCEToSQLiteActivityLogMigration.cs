@@ -59,8 +59,8 @@ namespace Privevex.Noah.ActivityLogSQLite
                     if (ProgressCallback != null)
                     {
                         var decryptMsg = Properties.Resources.strDecryption + " " + ((decrypted) ? Properties.Resources.strDecryptionComplete : Properties.Resources.strEncryptionIncomplete);
-                        ProgressCallback(MigratingDB, decryptMsg, (int)Settings.Default.ProgressDefaultUpdateNo, 100);
-                        Thread.Sleep((int)Settings.Default.ProgressUpdate * 1000);
+                        ProgressCallback(MigratingDB, decryptMsg, Settings.Default.ProgressDefaultUpdateNo, 100);
+                        Thread.Sleep(Settings.Default.ProgressUpdate * 1000);
                     }
                     if (!decrypted)
                     {
@@ -77,7 +77,7 @@ namespace Privevex.Noah.ActivityLogSQLite
                     {
                         DBEncryptionUtil.DBSettings.UpdateSQLCEtoSQLiteFlag(ServerSettings.SQLCEtoSQLiteEnum.Done);
                         if (ProgressCallback != null)
-                            ProgressCallback(MigratingDB, Properties.Resources.strAllDone, (int)ProgressDefaultUpdateNo, (int)ProgressDefaultUpdateNo);
+                            ProgressCallback(MigratingDB, Properties.Resources.strAllDone, ProgressDefaultUpdateNo, ProgressDefaultUpdateNo);
                     }
 
                     return Tuple.Create(migrated, ServerSettings.SQLCEtoSQLiteEnum.Done);
@@ -88,8 +88,8 @@ namespace Privevex.Noah.ActivityLogSQLite
                     if (ProgressCallback != null)
                     {
                         var decryptMsg = Properties.Resources.strDecryption + " " + ((decrypted) ? Properties.Resources.strDecryptionComplete : Properties.Resources.strEncryptionIncomplete);
-                        ProgressCallback(MigratingDB, decryptMsg, (int)Settings.Default.ProgressDefaultUpdateNo, 100);
-                        Thread.Sleep((int)Settings.Default.ProgressUpdate * 1000);
+                        ProgressCallback(MigratingDB, decryptMsg, Settings.Default.ProgressDefaultUpdateNo, 100);
+                        Thread.Sleep(Settings.Default.ProgressUpdate * 1000);
                     }
                     migratedStatus = Tuple.Create(decrypted, MigrationStateAL);
                     //Perform the migration process
@@ -100,7 +100,7 @@ namespace Privevex.Noah.ActivityLogSQLite
                         //IF successful, update flag to DONE'
                         DBEncryptionUtil.DBSettings.UpdateSQLCEtoSQLiteFlag(ServerSettings.SQLCEtoSQLiteEnum.Done);
                         if (ProgressCallback != null)
-                            ProgressCallback(MigratingDB, Properties.Resources.strAllDone, (int)ProgressDefaultUpdateNo, (int)ProgressDefaultUpdateNo);
+                            ProgressCallback(MigratingDB, Properties.Resources.strAllDone, ProgressDefaultUpdateNo, ProgressDefaultUpdateNo);
 
                     }
                     return Tuple.Create(decrypted, ServerSettings.SQLCEtoSQLiteEnum.Done);
