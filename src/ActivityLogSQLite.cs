@@ -833,7 +833,7 @@ namespace Privevex.Noah.ActivityLogSQLite
 
         public void VerifyDatabase(string fileName)
         {
-            // SQLiteLib does not support "CHECK DATABASE"
+            // SQLite does not support "CHECK DATABASE"
             using (SQLiteConnection conn = OpenConnection(fileName))
             {
                 using (SQLiteCommand cmd = conn.CreateCommand())
@@ -846,7 +846,7 @@ namespace Privevex.Noah.ActivityLogSQLite
 
         public void RepairDatabase(string fileName)
         {
-            // SQLiteLib does not support "DBCC CHECKDB (REPAIR_ALLOW_DATA_LOSS)"
+            // SQLite does not support "DBCC CHECKDB (REPAIR_ALLOW_DATA_LOSS)"
         }
 
         #endregion
